@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+namespace DorleLia
+{
+    public static class App
+    {
+        public const string Version = "0.0.2";
+        public static System.Drawing.Image Res(string name)
+        {
+            // Resources are looked up under the "embed." prefix; a missing name returns null
+            // rather than throwing.
+            var s = typeof(App).Assembly.GetManifestResourceStream("embed." + name);
+            if (s == null) return null;
+            using (s) using (var ms = new MemoryStream())
+            {
+                s.CopyTo(ms); ms.Position = 0;
+                // The Bitmap copy frees the image from the stream, which GDI+ would otherwise need
+                // kept open after disposal.
+                return new System.Drawing.Bitmap(System.Drawing.Image.FromStream(ms));
+            }
+        }
+
+        [STAThread]
+        static void Main(string[] args)
+        {
+            // Leftover from a self-replace; failure to delete is ignored.
+            try { File.Delete(Application.ExecutablePath + ".old"); } catch { }
+
+            Embedded.Init();
+
+            string catalog = "https://catalog.example/launcher/catalog.json";
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm(catalog));
+        }
+    }
+}
