@@ -29,7 +29,7 @@ namespace DorleLia
 
     class Btn : Button
     {
-        public Btn(string text, bool primary)
+        public Btn(string text, bool primary = false)
         {
             Text = text; FlatStyle = FlatStyle.Flat; Cursor = Cursors.Hand;
             Font = T.F(primary ? 12 : 10, FontStyle.Bold);

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Json;
+using static DorleLia.Json;
 
 namespace DorleLia
 {
@@ -170,7 +170,7 @@ namespace DorleLia
                 status.Text = "Updating DorleLia to " + cat.launcher + "...";
                 string me = Application.ExecutablePath;
                 string fresh = me + ".new", old = me + ".old";
-                var bytes = await Task.Run(() => Net.Get(cat.launcherUrl));
+                var bytes = await Task.Run(() => Net.Get(cat.launcherUrl, default(System.Threading.CancellationToken)));
                 if (!string.IsNullOrEmpty(cat.launcherSha) && Chunks.Sha(bytes, bytes.Length) != cat.launcherSha.ToLowerInvariant())
                     throw new IOException("update failed its check");
                 File.WriteAllBytes(fresh, bytes);

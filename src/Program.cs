@@ -31,7 +31,9 @@ namespace DorleLia
 
             Embedded.Init();
 
-            string catalog = "https://catalog.example/launcher/catalog.json";
+            // Both addresses can be pointed elsewhere, such as a copy of the site on this machine.
+            string catalog = Environment.GetEnvironmentVariable("DORLELIA_CATALOG") ?? "https://catalog.example/launcher/catalog.json";
+            Account.Api = Environment.GetEnvironmentVariable("DORLELIA_API") ?? Account.Api;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainForm(catalog));
