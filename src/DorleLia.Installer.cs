@@ -157,7 +157,7 @@ namespace DorleLia
 
             // Files the new version no longer has are deleted so an update can never leave
             // something behind that the game then loads by accident. The marker folder is kept.
-            var keep = new HashSet<string>(m.files.Select(f => Path.Combine(dir, f.p.Replace('/', '\\'))), StringComparer.OrdinalIgnoreCase);
+            var keep = new HashSet<string>(m.files.Select(f => Path.Combine(dir, f.p.Replace('/', Path.DirectorySeparatorChar))), StringComparer.OrdinalIgnoreCase);
             foreach (string full in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
                 if (!full.StartsWith(marker, StringComparison.OrdinalIgnoreCase) && !keep.Contains(full))
                     try { File.Delete(full); } catch { }
@@ -172,9 +172,9 @@ namespace DorleLia
         // Resolves a manifest path inside the game folder; anything that would land outside it is refused.
         static string Under(string dir, string rel)
         {
-            // The trailing backslash keeps a folder "ab" from also accepting "abc\x".
-            string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
-            string p = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));
+            // The trailing separator keeps a folder "ab" from also accepting "abc\x".
+            string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string p = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
             if (!p.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("a file lies outside the game folder: " + rel);
             return p;
