@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace DorleLia.Tests
+{
+    public class InstallerTests
+    {
+        static string Local(string rel) { return Path.Combine(Lib.GamesDir, "ember-road", rel); }
+        static string Published(SiteRun site, string rel) { return Path.Combine(site.Folder, "games", "ember-road", rel); }
+
+        static Job Install(SiteRun site, bool verify = false)
+        {
+            return Wait.Done(Installer.Start(site.Game("ember-road"), site.BaseUrl, verify));
+        }
+
+        [Fact]
+        public void InstallPutsEveryFileInsideTheGameFolder()
+        {
+            Wait.EmptyLibrary();
+            using (var site = new SiteRun())
+            {
+                double most = 0;
+                var job = Installer.Start(site.Game("ember-road"), site.BaseUrl, false);
+                job.Changed += () => most = Math.Max(most, job.Progress);
+                Wait.Done(job);
+
+                Assert.False(job.Failed, job.Text);
+                Assert.Equal("Ready to play", job.Text);
+                Assert.Equal(1, most);
+                foreach (var rel in new[] { "bin/Game.exe", "bin/data.bin", "readme.txt" })
+                    Assert.Equal(Chunks.FileSha(Published(site, rel)), Chunks.FileSha(Local(rel)));
+                Assert.Equal(new[] { ".dorlelia", "bin", "readme.txt" }, Directory.GetFileSystemEntries(Local("")).Select(Path.GetFileName).OrderBy(x => x));
+                Assert.Equal("1.0.0", Lib.Games["ember-road"].version);
+                Assert.Contains("ember-road", File.ReadAllText(Path.Combine(Lib.Root, "library.json")));
+                Assert.Equal(Local("bin/Game.exe"), Installer.LocalExe("ember-road"));
+            }
+        }
+
+        [Fact]
+        public void UpdateFetchesOnlyTheChangedFileAndDropsTheRemovedOne()
+        {
+            Wait.EmptyLibrary();
+            using (var site = new SiteRun())
+            {
+                Install(site);
+                File.AppendAllText(Published(site, "bin/data.bin"), "more\n");
+                File.Delete(Published(site, "readme.txt"));
+                File.WriteAllText(Path.Combine(site.Folder, "catalog.json"), File.ReadAllText(Path.Combine(site.Folder, "catalog.json")).Replace("\"1.0.0\"", "\"1.1.0\""));
+                site.Restart();
+
+                var job = Install(site);
+
+                Assert.False(job.Failed, job.Text);
+                Assert.Single(site.Chunks());
+                Assert.Equal(Chunks.FileSha(Published(site, "bin/data.bin")), Chunks.FileSha(Local("bin/data.bin")));
+                Assert.True(File.Exists(Local("bin/Game.exe")));
+                Assert.False(File.Exists(Local("readme.txt")));
+                Assert.Equal("1.1.0", Installer.LocalVersion("ember-road"));
+            }
+        }
+
+        [Fact]
+        public void VerifyRepairsDamagedAndMissingFiles()
+        {
+            Wait.EmptyLibrary();
+            using (var site = new SiteRun())
+            {
+                Install(site);
+                File.WriteAllText(Local("readme.txt"), new string('x', (int)new FileInfo(Local("readme.txt")).Length));
+                File.Delete(Local("bin/data.bin"));
+                int before = site.Chunks().Length;
+
+                var job = Install(site, verify: true);
+
+                Assert.Equal("All files checked - ready to play", job.Text);
+                Assert.Equal(2, site.Chunks().Length - before);
+                Assert.Equal(Chunks.FileSha(Published(site, "readme.txt")), Chunks.FileSha(Local("readme.txt")));
+                Assert.Equal(Chunks.FileSha(Published(site, "bin/data.bin")), Chunks.FileSha(Local("bin/data.bin")));
+            }
+        }
+
+        [Fact]
+        public void StopEndsTheJobAsStopped()
+        {
+            Wait.EmptyLibrary();
+            using (var site = new SiteRun())
+            {
+                var g = site.Game("ember-road");
+                site.Pause();
+                var job = Installer.Start(g, site.BaseUrl, false);
+                job.Cancel.Cancel();
+                site.Resume();
+                Wait.Done(job);
+
+                Assert.True(job.Failed);
+                Assert.Equal("Stopped", job.Text);
+                Assert.False(Lib.Has("ember-road"));
+            }
+        }
+
+        [Fact]
+        public void PathOutsideTheGameFolderIsRefused()
+        {
+            Wait.EmptyLibrary();
+            using (var site = new SiteRun())
+            {
+                // Served as a plain file of the sample, a manifest that the site would never publish.
+                Directory.CreateDirectory(Path.Combine(site.Folder, "evil"));
+                var m = new Manifest { game = "evil", version = "1", k = Convert.ToBase64String(new byte[32]), size = 1 };
+                m.files.Add(new ManifestFile { p = "../x", s = 1, h = "00" });
+                File.WriteAllText(Path.Combine(site.Folder, "evil", "manifest.json"), m.ToJson());
+
+                var job = Wait.Done(Installer.Start(new CatalogGame { id = "evil", type = "download" }, site.BaseUrl, false));
+
+                Assert.True(job.Failed);
+                Assert.Contains("outside the game folder", job.Text);
+                Assert.False(File.Exists(Path.Combine(Lib.GamesDir, "x")));
+            }
+        }
+
+        [Fact]
+        public void UninstallDeletesTheFolderAndTheEntry()
+        {
+            Wait.EmptyLibrary();
+            using (var site = new SiteRun())
+            {
+                Install(site);
+                Installer.Uninstall("ember-road");
+
+                Assert.False(Directory.Exists(Local("")));
+                Assert.False(Lib.Has("ember-road"));
+                Assert.DoesNotContain("ember-road", File.ReadAllText(Path.Combine(Lib.Root, "library.json")));
+            }
+        }
+    }
+}

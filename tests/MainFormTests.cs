@@ -1,0 +1,86 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Xunit;
+
+namespace DorleLia.Tests
+{
+    public class MainFormTests
+    {
+        [Fact]
+        public void StoreLibraryAndNews()
+        {
+            Wait.EmptyLibrary();
+            using (var site = new SiteRun())
+                Ui.Run(() =>
+                {
+                    var f = Ui.Open(site);
+                    var tiles = Ui.Find<Control>(f, "Tile").ToList();
+                    Assert.Equal(new[] { "ember-road", "tiny-tanks", "word-rush" }, tiles.Select(t => Ui.Game(t).id));
+                    Wait.Until(() => Directory.Exists(Path.Combine(Lib.Root, "cache")) && Directory.GetFiles(Path.Combine(Lib.Root, "cache")).Any());
+
+                    Ui.Click(Ui.Button(f, "LIBRARY"));
+                    Assert.Empty(Ui.Find<Control>(f, "Tile"));
+                    Assert.Contains("No games installed yet - get one from the Store.", Ui.Texts(f));
+
+                    Wait.Done(Installer.Start(site.Game("tiny-tanks"), site.BaseUrl, false));
+                    Ui.Click(Ui.Button(f, "STORE"));
+                    Ui.Click(Ui.Button(f, "LIBRARY"));
+                    Assert.Equal(new[] { "tiny-tanks" }, Ui.Find<Control>(f, "Tile").Select(t => Ui.Game(t).id));
+
+                    Ui.Click(Ui.Button(f, "NEWS"));
+                    Assert.Contains("Ember Road 1.0 is out", Ui.Texts(f));
+                    Assert.Contains("Word Rush in your browser", Ui.Texts(f));
+                    f.Close();
+                });
+        }
+
+        [Fact]
+        public void GamePageInstallAndPlay()
+        {
+            Wait.EmptyLibrary();
+            using (var site = new SiteRun())
+            {
+                Account.Api = site.Url;
+                Assert.Null(Account.LogIn("ada", "letmein"));
+                Ui.Run(() =>
+                {
+                    var f = Ui.Open(site);
+                    Ui.Click(Ui.Find<Control>(f, "Tile").First(t => Ui.Game(t).id == "ember-road"));
+                    Assert.Contains("Ember Road", Ui.Texts(f));
+                    Assert.Contains("PC   ·   Rated T   ·   FREE", Ui.Texts(f));
+
+                    Ui.Click(Ui.Button(f, "INSTALL"));
+                    Wait.Until(() => Ui.Texts(f).Contains("Ready to play"));
+                    Assert.True(Lib.Has("ember-road"));
+
+                    Ui.Click(Ui.Button(f, "PLAY"));
+                    Assert.Contains("Starting Ember Road...", Ui.Texts(f));
+                    var game = Games().Single();
+                    Assert.Matches(new Regex(@"--ds-ticket=ember-road\.\d+\.[0-9a-f]{16}\.[0-9a-f]{64}$"), game.Item2);
+                    Assert.Equal(Path.Combine(Lib.GamesDir, "ember-road", "bin"), game.Item3);
+                    f.Close();
+                });
+            }
+        }
+
+        // The stand-in games now running: their pid, command line and working folder.
+        static Tuple<int, string, string>[] Games()
+        {
+            return Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(p => p.All(char.IsDigit))
+                .Select(p => { try { return Tuple.Create(int.Parse(p), File.ReadAllText("/proc/" + p + "/cmdline").Replace('\0', ' ').Trim(), Cwd(p)); } catch { return null; } })
+                .Where(t => t != null && t.Item2.Contains("--ds-ticket=")).ToArray();
+        }
+
+        static string Cwd(string pid)
+        {
+            var p = Process.Start(new ProcessStartInfo("readlink", "/proc/" + pid + "/cwd") { UseShellExecute = false, RedirectStandardOutput = true });
+            string s = p.StandardOutput.ReadToEnd().Trim();
+            p.WaitForExit();
+            return s;
+        }
+    }
+}
