@@ -379,6 +379,9 @@ namespace DorleLia
                         else if (job.Done) gStatus.Text = job.Text;
                         if (job.Done)
                         {
+                            // The catalog read at start can name another version than the one just
+                            // fetched; without this the quiet update would fetch it again forever.
+                            if (!job.Failed) g.version = Installer.LocalVersion(g.id);
                             if (!job.Failed && playAfter == g) { playAfter = null; Play(g); }
                             NextUpdate();
                         }

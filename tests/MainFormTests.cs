@@ -57,6 +57,16 @@ namespace DorleLia.Tests
                     Wait.Until(() => Ui.Texts(f).Contains("Ready to play"));
                     Assert.True(Lib.Has("ember-road"));
 
+                    // A newer version published while the launcher runs is pulled once.
+                    File.AppendAllText(Path.Combine(site.Folder, "games", "ember-road", "readme.txt"), "v2");
+                    File.WriteAllText(Path.Combine(site.Folder, "catalog.json"), File.ReadAllText(Path.Combine(site.Folder, "catalog.json")).Replace("\"1.0.0\"", "\"1.1.0\""));
+                    site.Restart();
+                    Ui.Click(Ui.Button(f, "Check for update"));
+                    Wait.Until(() => Ui.Texts(f).Contains("Ready to play"));
+                    Wait.Pump(1000);
+                    Assert.Single(site.Lines(), l => l.EndsWith("manifest.json"));
+                    Assert.Equal("1.1.0", Installer.LocalVersion("ember-road"));
+
                     Ui.Click(Ui.Button(f, "PLAY"));
                     Assert.Contains("Starting Ember Road...", Ui.Texts(f));
                     var game = Games().Single();

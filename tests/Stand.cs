@@ -97,6 +97,12 @@ namespace DorleLia.Tests
             }
         }
 
+        public static void Pump(int ms)
+        {
+            var sw = Stopwatch.StartNew();
+            while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
+        }
+
         public static Job Done(Job j) { Until(() => j.Done, 60000); return j; }
 
         // The library is shared by every test in the run: each starts from an empty one.
