@@ -43,6 +43,7 @@ namespace DorleLia.Tests
         {
             Wait.EmptyLibrary();
             using (var site = new SiteRun())
+            using (var discord = new StandIn("Discord.exe", "", "discord: listening"))
             {
                 Account.Api = site.Url;
                 Assert.Null(Account.LogIn("ada", "letmein"));
@@ -72,6 +73,16 @@ namespace DorleLia.Tests
                     var game = Games().Single();
                     Assert.Matches(new Regex(@"--ds-ticket=ember-road\.\d+\.[0-9a-f]{16}\.[0-9a-f]{64}$"), game.Item2);
                     Assert.Equal(Path.Combine(Lib.GamesDir, "ember-road", "bin"), game.Item3);
+                    discord.WaitFor("discord: activity Playing Ember Road | on PC · DorleLia");
+                    Wait.Until(() => discord.Lines().Last().StartsWith("discord: activity Browsing DorleLia"));
+
+                    // explorer.exe, as the launcher finds it on PATH, here one that notes its folder.
+                    string bin = Scratch.Dir("path"), opened = Path.Combine(bin, "opened");
+                    File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\necho \"$1\" > " + opened + "\n");
+                    Process.Start("chmod", "+x " + bin + "/explorer.exe").WaitForExit();
+                    Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+                    Ui.Click(Ui.Button(f, "Open folder"));
+                    Wait.Until(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == Path.Combine(Lib.GamesDir, "ember-road"));
                     f.Close();
                 });
             }

@@ -10,50 +10,35 @@ using System.Windows.Forms;
 
 namespace DorleLia.Tests
 {
-    // The site stand-in (stubs/Site) run as its own process on a copy of the sample site
-    // (stubs/site), with what it printed kept for the tests to read.
-    sealed class SiteRun : IDisposable
+    // A stand-in from stubs/ run as its own process, with what it printed kept for the tests to read.
+    class StandIn : IDisposable
     {
-        public readonly string Folder;
-        public readonly int Port;
+        readonly string exe, args, ready;
         readonly List<string> log = new List<string>();
         Process p;
 
-        public SiteRun()
+        public StandIn(string exe, string args, string ready)
         {
-            Folder = Scratch.Dir("site");
-            Copy(Path.Combine(Repo(), "stubs", "site"), Folder);
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            this.exe = exe; this.args = args; this.ready = ready;
             Start();
         }
 
-        public string Url { get { return "http://127.0.0.1:" + Port; } }
-        public string CatalogUrl { get { return Url + "/catalog.json"; } }
-        public string BaseUrl { get { return Url + "/"; } }
-
-        public Catalog Catalog() { return Json.Ser.Deserialize<Catalog>(Net.GetText(CatalogUrl)); }
-        public CatalogGame Game(string id) { return Catalog().games.First(g => g.id == id); }
-
-        public void Start()
+        void Start()
         {
             lock (log) log.Clear();
-            p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Site.exe") + "\" " + Port + " \"" + Folder + "\"")
+            p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + args)
                 { UseShellExecute = false, RedirectStandardOutput = true });
             p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
             p.BeginOutputReadLine();
-            Wait.Until(() => Lines().Any(x => x.StartsWith("site: serving")), 30000);
+            WaitFor(ready, 30000);
         }
 
-        // Publishing happens at start, so a changed sample needs a restart.
         public void Restart() { Stop(); Start(); }
 
         public string[] Lines() { lock (log) return log.ToArray(); }
-        // The chunk requests so far; the site prints before it answers, but its output comes in on
-        // another thread, so it is given a moment to arrive.
-        public string[] Chunks() { Thread.Sleep(300); return Lines().Where(x => x.Contains("/c/")).ToArray(); }
+        public void WaitFor(string line, int ms = 20000) { Wait.Until(() => Lines().Any(x => x.StartsWith(line)), ms); }
 
-        // A stopped site keeps taking connections but answers none, which holds a download open.
+        // A stopped process keeps taking connections but answers none, which holds a download open.
         public void Pause() { Signal("STOP"); }
         public void Resume() { Signal("CONT"); }
         void Signal(string sig) { Process.Start("kill", "-" + sig + " " + p.Id).WaitForExit(); }
@@ -64,6 +49,38 @@ namespace DorleLia.Tests
         }
 
         public void Dispose() { Stop(); }
+    }
+
+    // The site stand-in on a copy of the sample site (stubs/site), so a test may change it.
+    sealed class SiteRun : StandIn
+    {
+        public readonly string Folder;
+        public readonly int Port;
+
+        public SiteRun() : this(Scratch.Dir("site"), FreePort()) { }
+
+        SiteRun(string folder, int port) : base("Site.exe", port + " \"" + Copy(Path.Combine(Repo(), "stubs", "site"), folder) + "\"", "site: serving")
+        {
+            Folder = folder; Port = port;
+        }
+
+        public string Url { get { return "http://127.0.0.1:" + Port; } }
+        public string CatalogUrl { get { return Url + "/catalog.json"; } }
+        public string BaseUrl { get { return Url + "/"; } }
+
+        public Catalog Catalog() { return Json.Ser.Deserialize<Catalog>(Net.GetText(CatalogUrl)); }
+        public CatalogGame Game(string id) { return Catalog().games.First(g => g.id == id); }
+
+        // The chunk requests so far; the site prints before it answers, but its output comes in on
+        // another thread, so it is given a moment to arrive.
+        public string[] Chunks() { Thread.Sleep(300); return Lines().Where(x => x.Contains("/c/")).ToArray(); }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            return port;
+        }
 
         public static string Repo()
         {
@@ -72,7 +89,7 @@ namespace DorleLia.Tests
             return d.FullName;
         }
 
-        static void Copy(string from, string to)
+        static string Copy(string from, string to)
         {
             foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
             {
@@ -80,6 +97,7 @@ namespace DorleLia.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(t));
                 File.Copy(f, t);
             }
+            return to;
         }
     }
 
