@@ -88,6 +88,37 @@ namespace DorleLia.Tests
             }
         }
 
+        [Fact]
+        public void ClosingDuringADownloadAsksFirst()
+        {
+            Wait.EmptyLibrary();
+            using (var site = new SiteRun())
+            {
+                Account.Api = site.Url;
+                Assert.Null(Account.LogIn("ada", "letmein"));
+                Ui.Run(() =>
+                {
+                    var f = Ui.Open(site);
+                    Ui.Click(Ui.Find<Control>(f, "Tile").First(t => Ui.Game(t).id == "tiny-tanks"));
+                    site.Pause();
+                    Ui.Click(Ui.Button(f, "INSTALL"));
+                    var job = Installer.Current;
+
+                    Ui.Answer("No");
+                    f.Close();
+                    Assert.True(f.Visible);
+                    Assert.False(job.Cancel.IsCancellationRequested);
+
+                    Ui.Answer("Yes");
+                    f.Close();
+                    Assert.True(f.IsDisposed);
+                    Assert.True(job.Cancel.IsCancellationRequested);
+                    site.Resume();
+                    Assert.Equal("Stopped", Wait.Done(job).Text);
+                });
+            }
+        }
+
         // The stand-in games now running: their pid, command line and working folder.
         static Tuple<int, string, string>[] Games()
         {

@@ -30,7 +30,7 @@ namespace DorleLia.Tests
                 { UseShellExecute = false, RedirectStandardOutput = true });
             p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
             p.BeginOutputReadLine();
-            WaitFor(ready, 30000);
+            if (ready != null) WaitFor(ready, 30000);
         }
 
         public void Restart() { Stop(); Start(); }
