@@ -100,23 +100,26 @@ namespace DorleLia.Tests
             }
         }
 
-        [Fact]
-        public void PathOutsideTheGameFolderIsRefused()
+        // Manifests the site would never publish, served as plain files of the sample.
+        [Theory]
+        [InlineData("../x", 1L, "a file lies outside the game folder: ../x")]
+        [InlineData("x", 1L << 60, "Not enough space on ")]
+        public void ManifestIsRefused(string path, long size, string error)
         {
             Wait.EmptyLibrary();
             using (var site = new SiteRun())
             {
-                // Served as a plain file of the sample, a manifest that the site would never publish.
-                Directory.CreateDirectory(Path.Combine(site.Folder, "evil"));
-                var m = new Manifest { game = "evil", version = "1", k = Convert.ToBase64String(new byte[32]), size = 1 };
-                m.files.Add(new ManifestFile { p = "../x", s = 1, h = "00" });
-                File.WriteAllText(Path.Combine(site.Folder, "evil", "manifest.json"), m.ToJson());
+                Directory.CreateDirectory(Path.Combine(site.Folder, "odd"));
+                var m = new Manifest { game = "odd", version = "1", k = Convert.ToBase64String(new byte[32]), size = size };
+                m.files.Add(new ManifestFile { p = path, s = 1, h = "00" });
+                File.WriteAllText(Path.Combine(site.Folder, "odd", "manifest.json"), m.ToJson());
 
-                var job = Wait.Done(Installer.Start(new CatalogGame { id = "evil", type = "download" }, site.BaseUrl, false));
+                var job = Wait.Done(Installer.Start(new CatalogGame { id = "odd", type = "download" }, site.BaseUrl, false));
 
                 Assert.True(job.Failed);
-                Assert.Contains("outside the game folder", job.Text);
+                Assert.StartsWith("Something went wrong: " + error, job.Text);
                 Assert.False(File.Exists(Path.Combine(Lib.GamesDir, "x")));
+                Assert.False(File.Exists(Path.Combine(Lib.GamesDir, "odd", "x")));
             }
         }
 
@@ -132,6 +135,13 @@ namespace DorleLia.Tests
                 Assert.False(Directory.Exists(Local("")));
                 Assert.False(Lib.Has("ember-road"));
                 Assert.DoesNotContain("ember-road", File.ReadAllText(Path.Combine(Lib.Root, "library.json")));
+
+                // A folder outside the library that holds no install of ours is left alone.
+                string elsewhere = Scratch.Dir("elsewhere");
+                Lib.Games["stray"] = new Installed { version = "1", dir = elsewhere };
+                Installer.Uninstall("stray");
+                Assert.True(Directory.Exists(elsewhere));
+                Assert.False(Lib.Games.ContainsKey("stray"));
             }
         }
     }

@@ -83,6 +83,10 @@ namespace DorleLia.Tests
                     Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
                     Ui.Click(Ui.Button(f, "Open folder"));
                     Wait.Until(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == Path.Combine(Lib.GamesDir, "ember-road"));
+
+                    File.Delete(Path.Combine(Lib.GamesDir, "ember-road", "bin", "Game.exe"));
+                    Ui.Click(Ui.Button(f, "PLAY"));
+                    Assert.Contains("Game files are missing - click Verify files to repair.", Ui.Texts(f));
                     f.Close();
                 });
             }
