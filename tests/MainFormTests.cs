@@ -17,7 +17,7 @@ namespace DorleLia.Tests
             using (var site = new SiteRun())
                 Ui.Run(() =>
                 {
-                    var f = Ui.Open(site);
+                    var f = Ui.Open(site.CatalogUrl);
                     var tiles = Ui.Find<Control>(f, "Tile").ToList();
                     Assert.Equal(new[] { "ember-road", "tiny-tanks", "word-rush" }, tiles.Select(t => Ui.Game(t).id));
                     Wait.Until(() => Directory.Exists(Path.Combine(Lib.Root, "cache")) && Directory.GetFiles(Path.Combine(Lib.Root, "cache")).Any());
@@ -35,6 +35,10 @@ namespace DorleLia.Tests
                     Assert.Contains("Ember Road 1.0 is out", Ui.Texts(f));
                     Assert.Contains("Word Rush in your browser", Ui.Texts(f));
                     f.Close();
+
+                    f = Ui.Open("http://127.0.0.1:1/catalog.json");
+                    Assert.Contains(Ui.Texts(f), t => t.StartsWith("Can't reach") && t.EndsWith("Installed games still work - open Library."));
+                    f.Close();
                 });
         }
 
@@ -49,7 +53,7 @@ namespace DorleLia.Tests
                 Assert.Null(Account.LogIn("ada", "letmein"));
                 Ui.Run(() =>
                 {
-                    var f = Ui.Open(site);
+                    var f = Ui.Open(site.CatalogUrl);
                     Ui.Click(Ui.Find<Control>(f, "Tile").First(t => Ui.Game(t).id == "ember-road"));
                     Assert.Contains("Ember Road", Ui.Texts(f));
                     Assert.Contains("PC   ·   Rated T   ·   FREE", Ui.Texts(f));
@@ -102,7 +106,7 @@ namespace DorleLia.Tests
                 Assert.Null(Account.LogIn("ada", "letmein"));
                 Ui.Run(() =>
                 {
-                    var f = Ui.Open(site);
+                    var f = Ui.Open(site.CatalogUrl);
                     Ui.Click(Ui.Find<Control>(f, "Tile").First(t => Ui.Game(t).id == "tiny-tanks"));
                     site.Pause();
                     Ui.Click(Ui.Button(f, "INSTALL"));

@@ -36,9 +36,9 @@ namespace DorleLia.Tests
             if (err != null) throw new Exception(err.Message, err);
         }
 
-        public static MainForm Open(SiteRun site)
+        public static MainForm Open(string catalogUrl)
         {
-            var f = new MainForm(site.CatalogUrl);
+            var f = new MainForm(catalogUrl);
             f.Show();
             Wait.Until(() => Find<Control>(f, "Tile").Any() || Texts(f).Any(t => t.StartsWith("Can't reach")));
             return f;
