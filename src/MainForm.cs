@@ -134,7 +134,15 @@ namespace DorleLia
             catch (Exception e)
             {
                 Msg("Can't reach dorlelia.example right now.\n" + e.Message + "\n\nInstalled games still work - open Library.", lib: true);
-                cat = new Catalog(); return;
+                cat = new Catalog();
+                // the Library still lists what is installed, titled from each install's own manifest
+                foreach (var i in Lib.Games)
+                {
+                    string title = null;
+                    try { title = Manifest.Parse(File.ReadAllText(Path.Combine(i.Value.dir, ".dorlelia", "manifest.json"))).title; } catch { }
+                    cat.games.Add(new CatalogGame { id = i.Key, title = title ?? i.Key, type = "download" });
+                }
+                return;
             }
             Show(page);
             // keep the launcher itself current too

@@ -38,6 +38,11 @@ namespace DorleLia.Tests
 
                     f = Ui.Open("http://127.0.0.1:1/catalog.json");
                     Assert.Contains(Ui.Texts(f), t => t.StartsWith("Can't reach") && t.EndsWith("Installed games still work - open Library."));
+                    // With the site down the Library still lists the installed game, titled from its manifest.
+                    Ui.Click(Ui.Button(f, "LIBRARY"));
+                    var offline = Ui.Game(Ui.Find<Control>(f, "Tile").Single());
+                    Assert.Equal(new[] { "tiny-tanks", "Tiny Tanks", "download" }, new[] { offline.id, offline.title, offline.type });
+                    Assert.Null(offline.version);
                     f.Close();
                 });
         }
