@@ -382,14 +382,14 @@ namespace DorleLia
                     BeginInvoke(new Action(() =>
                     {
                         status.Text = job.Done ? "" : g.title + ": " + job.Text;
+                        // The catalog read at start can name another version than the one just
+                        // fetched; without this the quiet update would fetch it again forever.
+                        if (job.Done && !job.Failed) g.version = Installer.LocalVersion(g.id);
                         Refresh(g);
                         if (job.Done && job.Failed) gStatus.Text = job.Text;
                         else if (job.Done) gStatus.Text = job.Text;
                         if (job.Done)
                         {
-                            // The catalog read at start can name another version than the one just
-                            // fetched; without this the quiet update would fetch it again forever.
-                            if (!job.Failed) g.version = Installer.LocalVersion(g.id);
                             if (!job.Failed && playAfter == g) { playAfter = null; Play(g); }
                             NextUpdate();
                         }
