@@ -127,10 +127,13 @@ namespace DorleLia
     /// <summary>Launcher token (HMAC).</summary>
     public static class Ticket
     {
-        static readonly string Secret = "YOUR_SHARED_SECRET";
+        // The signing key is the site's: it comes from the setting, so no copy of it ships in
+        // the launcher for anyone to read out and sign tickets with.
+        static readonly string Secret = Environment.GetEnvironmentVariable("DORLELIA_TICKET_SECRET");
 
         public static string Make(string game)
         {
+            if (Secret == null) throw new InvalidOperationException("no ticket key is set (DORLELIA_TICKET_SECRET)");
             long exp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             // Takes 16 hex characters, that is 8 bytes of the Guid.
             var nonce = Chunks.Hex(Guid.NewGuid().ToByteArray()).Substring(0, 16);

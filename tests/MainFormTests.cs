@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
@@ -81,6 +83,10 @@ namespace DorleLia.Tests
                     Assert.Contains("Starting Ember Road...", Ui.Texts(f));
                     var game = Games().Single();
                     Assert.Matches(new Regex(@"--ds-ticket=ember-road\.\d+\.[0-9a-f]{16}\.[0-9a-f]{64}$"), game.Item2);
+                    // Signed with the key that the setting gives, not one built into the launcher.
+                    string ticket = game.Item2.Substring(game.Item2.IndexOf('=') + 1), signed = ticket.Substring(0, ticket.LastIndexOf('.'));
+                    using (var h = new HMACSHA256(Encoding.UTF8.GetBytes(Environment.GetEnvironmentVariable("DORLELIA_TICKET_SECRET"))))
+                        Assert.Equal(signed + "." + Chunks.Hex(h.ComputeHash(Encoding.UTF8.GetBytes(signed))), ticket);
                     Assert.Equal(Path.Combine(Lib.GamesDir, "ember-road", "bin"), game.Item3);
                     discord.WaitFor("discord: activity Playing Ember Road | on PC · DorleLia");
                     Wait.Until(() => discord.Lines().Last().StartsWith("discord: activity Browsing DorleLia"));
