@@ -364,7 +364,7 @@ namespace DorleLia
             var job = Installer.Current;
             if (job != null && !job.Done && job.GameId == g.id) { job.Cancel.Cancel(); return; }
             if (!Lib.Has(g.id)) StartJob(g, false);
-            else if (Outdated(g)) { playAfter = g; StartJob(g, false); } // pull the newest version, then play it
+            else if (Outdated(g)) { StartJob(g, false); if (Installer.Current.GameId == g.id) playAfter = g; } // pull the newest version, then play it
             else Play(g);
         }
 
@@ -386,12 +386,14 @@ namespace DorleLia
                         // fetched; without this the quiet update would fetch it again forever.
                         if (job.Done && !job.Failed) g.version = Installer.LocalVersion(g.id);
                         Refresh(g);
-                        if (job.Done && job.Failed) gStatus.Text = job.Text;
-                        else if (job.Done) gStatus.Text = job.Text;
+                        // Only g's own page shows how its job ended; none may be open yet.
+                        if (open == g && job.Done && job.Failed) gStatus.Text = job.Text;
+                        else if (open == g && job.Done) gStatus.Text = job.Text;
                         if (job.Done)
                         {
-                            if (!job.Failed && playAfter == g) { playAfter = null; Play(g); }
-                            NextUpdate();
+                            // A stopped or failed job neither plays nor starts again by itself.
+                            if (playAfter == g) { playAfter = null; if (!job.Failed) Play(g); }
+                            if (!job.Failed) NextUpdate();
                         }
                     }));
                 }

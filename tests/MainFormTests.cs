@@ -61,7 +61,9 @@ namespace DorleLia.Tests
                 Ui.Run(() =>
                 {
                     var f = Ui.Open(site.CatalogUrl);
-                    Ui.Click(Ui.Find<Control>(f, "Tile").First(t => Ui.Game(t).id == "ember-road"));
+                    var tile = Ui.Find<Control>(f, "Tile").First(t => Ui.Game(t).id == "ember-road");
+                    var ember = Ui.Game(tile);
+                    Ui.Click(tile);
                     Assert.Contains("Ember Road", Ui.Texts(f));
                     Assert.Contains("PC   ·   Rated T   ·   FREE", Ui.Texts(f));
 
@@ -102,6 +104,41 @@ namespace DorleLia.Tests
                     File.Delete(Path.Combine(Lib.GamesDir, "ember-road", "bin", "Game.exe"));
                     Ui.Click(Ui.Button(f, "PLAY"));
                     Assert.Contains("Game files are missing - click Verify files to repair.", Ui.Texts(f));
+
+                    // STOP ends an update for good: neither it nor the game it was to start begins again.
+                    ember.version = "1.2.0";
+                    Ui.Click(Ui.Button(f, "STORE"));
+                    Ui.Click(Ui.Find<Control>(f, "Tile").First(t => Ui.Game(t) == ember));
+                    site.Pause();
+                    Ui.Click(Ui.Button(f, "UPDATE + PLAY"));
+                    Ui.Click(Ui.Button(f, "STOP"));
+                    site.Resume();
+                    Wait.Until(() => Ui.Texts(f).Contains("Stopped"));
+                    Wait.Pump(1500);
+                    Assert.Equal(2, site.Lines().Count(l => l.EndsWith("manifest.json")));
+                    Assert.Empty(Games());
+                    f.Close();
+                });
+            }
+        }
+
+        [Fact]
+        public void EveryOutdatedGameIsUpdatedAtStart()
+        {
+            Wait.EmptyLibrary();
+            using (var site = new SiteRun())
+            {
+                Wait.Done(Installer.Start(site.Game("ember-road"), site.BaseUrl, false));
+                Wait.Done(Installer.Start(site.Game("tiny-tanks"), site.BaseUrl, false));
+                string cat = Path.Combine(site.Folder, "catalog.json");
+                File.WriteAllText(cat, File.ReadAllText(cat).Replace("\"1.0.0\"", "\"1.0.1\"").Replace("\"0.9.0\"", "\"0.9.1\""));
+                site.Restart();
+                Ui.Run(() =>
+                {
+                    // No game page is open while the quiet updates run one after the other.
+                    var f = Ui.Open(site.CatalogUrl);
+                    Wait.Until(() => Installer.LocalVersion("tiny-tanks") == "0.9.1");
+                    Assert.Equal("1.0.1", Installer.LocalVersion("ember-road"));
                     f.Close();
                 });
             }
