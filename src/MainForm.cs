@@ -195,7 +195,7 @@ namespace DorleLia
 
         private void Msg(string text, bool lib = false)
         {
-            body.Controls.Clear();
+            Clear(body);
             var l = new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter,
                 Font = T.F(13), ForeColor = T.Muted };
             body.Controls.Add(l);
@@ -205,7 +205,7 @@ namespace DorleLia
         private void Show(string p)
         {
             page = p; open = null;
-            body.Controls.Clear();
+            Clear(body);
             navStore.BackColor = p == "store" ? T.RedDark : T.Red;
             navLib.BackColor = p == "library" ? T.RedDark : T.Red;
             navNews.BackColor = T.Red;
@@ -227,10 +227,18 @@ namespace DorleLia
             body.Controls.Add(head);
         }
 
+        /// takes out and disposes what a panel holds, so a page left behind doesn't keep its windows
+        private static void Clear(Control panel)
+        {
+            var old = panel.Controls.Cast<Control>().ToArray();
+            panel.Controls.Clear();
+            foreach (var c in old) c.Dispose();
+        }
+
         private void ShowNews()
         {
             page = "news"; open = null;
-            body.Controls.Clear();
+            Clear(body);
             navStore.BackColor = T.Red; navLib.BackColor = T.Red; navNews.BackColor = T.RedDark;
             var head = new Label { Text = "Update board", Font = T.F(22, FontStyle.Bold), ForeColor = Color.White,
                 Dock = DockStyle.Top, Height = 58, Padding = new Padding(26, 14, 0, 0) };
@@ -261,7 +269,7 @@ namespace DorleLia
         private void ShowGame(CatalogGame g)
         {
             open = g;
-            body.Controls.Clear();
+            Clear(body);
             var art = new PictureBox { Dock = DockStyle.Top, Height = 260, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Black };
             Covers.Get(string.IsNullOrEmpty(g.art) ? g.cover : g.art, i => { if (open == g) { art.SizeMode = PictureBoxSizeMode.StretchImage; art.Image = Crop(i, art.Width, art.Height); } });
             art.Resize += (s, e) => { };
@@ -300,7 +308,7 @@ namespace DorleLia
                 float s = Math.Max(w / (float)i.Width, h / (float)i.Height);
                 float dw = i.Width * s, dh = i.Height * s;
                 gr.DrawImage(i, (w - dw) / 2, (h - dh) / 2, dw, dh);
-                using (var fade = new LinearGradientBrush(new Rectangle(0, 0, w, h),
+                using (var fade = new LinearGradientBrush(new Rectangle(0, h / 2, w, h / 2 + 1),
                     Color.FromArgb(0, 0x12, 0x12, 0x15), Color.FromArgb(255, 0x12, 0x12, 0x15), 90f))
                     gr.FillRectangle(fade, 0, h / 2, w, h / 2 + 1);
             }
@@ -310,7 +318,7 @@ namespace DorleLia
         private void Refresh(CatalogGame g)
         {
             if (open != g || gMain == null) return; // screen changed or still loading
-            gSmall.Controls.Clear();
+            Clear(gSmall);
             var job = Installer.Current != null && Installer.Current.GameId == g.id && !Installer.Current.Done ? Installer.Current : null;
             if (g.type != "download")
             {
