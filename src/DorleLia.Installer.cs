@@ -81,10 +81,12 @@ namespace DorleLia
                 // DriveInfo throws ArgumentException on a root it can't take, such as a UNC share;
                 // the space check is then skipped.
                 var drive = new DriveInfo(Path.GetPathRoot(dir));
-                // 10 GB new and 8 GB installed needs 2 GB plus 200L << 20 (209,715,200 bytes)
-                // free. A shrinking game gives a negative need. The message always gives the full
-                // size.
-                long need = m.size - (had != null ? had.size : 0);
+                // 10 GB new and 8 GB of its files on disk needs 2 GB plus 200L << 20 (209,715,200
+                // bytes) free. What is on disk counts, not the old manifest's size, since files may
+                // have gone missing. A shrinking game gives a negative need. The message always
+                // gives the full size.
+                long here = m.files.Select(f => new FileInfo(Under(dir, f.p))).Where(fi => fi.Exists).Sum(fi => fi.Length);
+                long need = m.size - (had != null ? here : 0);
                 if (drive.AvailableFreeSpace < need + (200L << 20))
                     throw new IOException(string.Format("Not enough space on {0} (needs {1:0.0} GB).", drive.Name, m.size / 1073741824.0));
             }
@@ -202,7 +204,8 @@ namespace DorleLia
             if (!Lib.Games.TryGetValue(id, out v)) return;
             // Only remove a folder under the library root or one that holds our manifest.
             if (v.dir.StartsWith(Lib.Root, StringComparison.OrdinalIgnoreCase) || File.Exists(Path.Combine(v.dir, ".dorlelia", "manifest.json")))
-                try { Directory.Delete(v.dir, true); } catch { }
+                // A folder that can't be deleted keeps its entry, so its files aren't left unrecorded.
+                try { Directory.Delete(v.dir, true); } catch { return; }
             Lib.Games.Remove(id);
             Lib.Save();
         }
