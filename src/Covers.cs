@@ -37,7 +37,8 @@ namespace DorleLia
                     // Copied because an image from FromStream needs its stream left open, and this
                     // one is disposed.
                     using (var ms = new MemoryStream(File.ReadAllBytes(file)))
-                        img = new Bitmap(Image.FromStream(ms));
+                    using (var src = Image.FromStream(ms))
+                        img = new Bitmap(src);
                     mem[url] = img;
                     if (ctx != null) ctx.Post(_ => done(img), null);
                 }

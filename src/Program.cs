@@ -19,7 +19,7 @@ namespace DorleLia
                 s.CopyTo(ms); ms.Position = 0;
                 // The Bitmap copy frees the image from the stream, which GDI+ would otherwise need
                 // kept open after disposal.
-                return new System.Drawing.Bitmap(System.Drawing.Image.FromStream(ms));
+                using (var img = System.Drawing.Image.FromStream(ms)) return new System.Drawing.Bitmap(img);
             }
         }
 
