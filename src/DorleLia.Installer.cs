@@ -85,8 +85,7 @@ namespace DorleLia
                 // bytes) free. What is on disk counts, not the old manifest's size, since files may
                 // have gone missing. A shrinking game gives a negative need. The message always
                 // gives the full size.
-                long here = m.files.Select(f => new FileInfo(Under(dir, f.p))).Where(fi => fi.Exists).Sum(fi => fi.Length);
-                long need = m.size - (had != null ? here : 0);
+                long need = m.size - (had != null ? m.files.Select(f => new FileInfo(Under(dir, f.p))).Where(fi => fi.Exists).Sum(fi => fi.Length) : 0);
                 if (drive.AvailableFreeSpace < need + (200L << 20))
                     throw new IOException(string.Format("Not enough space on {0} (needs {1:0.0} GB).", drive.Name, m.size / 1073741824.0));
             }
