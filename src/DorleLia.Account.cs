@@ -45,7 +45,7 @@ namespace DorleLia
             {
                 wc.Encoding = Encoding.UTF8;
                 wc.Headers[HttpRequestHeader.ContentType] = "application/json";
-                wc.Headers[HttpRequestHeader.UserAgent] = "DorleLia/0.0.2";
+                wc.Headers[HttpRequestHeader.UserAgent] = "DorleLia/" + App.Version;
                 if (token != null) wc.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
                 // A null body makes this a GET; any body, even an empty one, makes it a POST.
                 return json == null ? wc.DownloadString(Api + path) : wc.UploadString(Api + path, json);

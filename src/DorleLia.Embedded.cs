@@ -16,7 +16,7 @@ namespace DorleLia
         public static void Init()
         {
             // Versioned folder under the user's library root.
-            Bin = Path.Combine(Lib.Root, "bin", "0.0.2");
+            Bin = Path.Combine(Lib.Root, "bin", App.Version);
             // Unpack failures are ignored; resolving then uses whatever files Bin already holds.
             try
             {

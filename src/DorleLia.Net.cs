@@ -29,7 +29,7 @@ namespace DorleLia
                 {
                     using (var wc = new WebClient())
                     {
-                        wc.Headers[HttpRequestHeader.UserAgent] = "DorleLia/0.0.2";
+                        wc.Headers[HttpRequestHeader.UserAgent] = "DorleLia/" + App.Version;
                         // After failures one to four it pauses 0.8, 1.6, 2.4 and 3.2 s (8 s in
                         // all). Cancellation is checked only before each try, not during a
                         // download or pause.
@@ -49,7 +49,7 @@ namespace DorleLia
             using (var wc = new WebClient())
             {
                 wc.Encoding = Encoding.UTF8;
-                wc.Headers[HttpRequestHeader.UserAgent] = "DorleLia/0.0.2";
+                wc.Headers[HttpRequestHeader.UserAgent] = "DorleLia/" + App.Version;
                 return wc.DownloadString(url + (url.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks);   // a fresh query so no cache hands back an old copy
             }
         }

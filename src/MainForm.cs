@@ -146,7 +146,7 @@ namespace DorleLia
             }
             Show(page);
             // keep the launcher itself current too
-            if (!string.IsNullOrEmpty(cat.launcher) && Newer(cat.launcher, "0.0.2") && !string.IsNullOrEmpty(cat.launcherUrl))
+            if (!string.IsNullOrEmpty(cat.launcher) && Newer(cat.launcher, App.Version) && !string.IsNullOrEmpty(cat.launcherUrl))
                 SelfUpdate();
             NextUpdate();
         }
