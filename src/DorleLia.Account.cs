@@ -13,7 +13,7 @@ namespace DorleLia
     {
         public static string Api = "https://dorlelia.com";
         public static string Name, Token;
-        static string File_ { get { return Path.Combine(Lib.Root, "account.dat"); } }
+        static string AccountFile { get { return Path.Combine(Lib.Root, "account.dat"); } }
 
         /// <summary>
         /// Any failure (no file, a file protected by another Windows user, bad JSON, a missing key)
@@ -23,7 +23,7 @@ namespace DorleLia
         {
             try
             {
-                var bytes = ProtectedData.Unprotect(File.ReadAllBytes(File_), null, DataProtectionScope.CurrentUser);
+                var bytes = ProtectedData.Unprotect(File.ReadAllBytes(AccountFile), null, DataProtectionScope.CurrentUser);
                 var d = Json.Ser.Deserialize<Dictionary<string, string>>(Encoding.UTF8.GetString(bytes));
                 Token = d["token"]; Name = d["name"];
             }
@@ -36,7 +36,7 @@ namespace DorleLia
             string json = Json.Ser.Serialize(new Dictionary<string, string> { { "token", Token }, { "name", Name } });
             // CurrentUser scope means only the same Windows user on this machine can decrypt the
             // file again.
-            File.WriteAllBytes(File_, ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser));
+            File.WriteAllBytes(AccountFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser));
         }
 
         static string Post(string path, string json, string token = null)
@@ -107,7 +107,7 @@ namespace DorleLia
         public static void LogOut()
         {
             Name = null; Token = null;
-            try { File.Delete(File_); } catch { }
+            try { File.Delete(AccountFile); } catch { }
         }
     }
 }

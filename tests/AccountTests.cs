@@ -5,7 +5,7 @@ namespace DorleLia.Tests
 {
     public class AccountTests
     {
-        static string File_ { get { return Path.Combine(Lib.Root, "account.dat"); } }
+        static string AccountFile { get { return Path.Combine(Lib.Root, "account.dat"); } }
 
         [Fact]
         public void LogInKeepsTheTokenAndLogOutDropsIt()
@@ -23,7 +23,7 @@ namespace DorleLia.Tests
 
                 Account.LogOut();
                 Assert.Null(Account.Name);
-                Assert.False(File.Exists(File_));
+                Assert.False(File.Exists(AccountFile));
             }
         }
 
@@ -36,7 +36,7 @@ namespace DorleLia.Tests
                 Account.LogOut();
                 Assert.Equal("Wrong username or password.", Account.LogIn("ada", "nope"));
                 Assert.Null(Account.Token);
-                Assert.False(File.Exists(File_));
+                Assert.False(File.Exists(AccountFile));
             }
         }
 
@@ -56,7 +56,7 @@ namespace DorleLia.Tests
 
                 Assert.False(Account.Check());
                 Assert.Null(Account.Name);
-                Assert.False(File.Exists(File_));
+                Assert.False(File.Exists(AccountFile));
             }
         }
     }
