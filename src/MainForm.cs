@@ -309,7 +309,7 @@ namespace DorleLia
                 float dw = i.Width * s, dh = i.Height * s;
                 gr.DrawImage(i, (w - dw) / 2, (h - dh) / 2, dw, dh);
                 using (var fade = new LinearGradientBrush(new Rectangle(0, h / 2, w, h / 2 + 1),
-                    Color.FromArgb(0, 0x12, 0x12, 0x15), Color.FromArgb(255, 0x12, 0x12, 0x15), 90f))
+                    Color.FromArgb(0, T.Bg), T.Bg, 90f))
                     gr.FillRectangle(fade, 0, h / 2, w, h / 2 + 1);
             }
             return bmp;
