@@ -272,7 +272,6 @@ namespace DorleLia
             Clear(body);
             var art = new PictureBox { Dock = DockStyle.Top, Height = 260, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Black };
             Covers.Get(string.IsNullOrEmpty(g.art) ? g.cover : g.art, i => { if (open == g) { art.SizeMode = PictureBoxSizeMode.StretchImage; art.Image = Crop(i, art.Width, art.Height); } });
-            art.Resize += (s, e) => { };
             var pane = new Panel { Dock = DockStyle.Fill, BackColor = T.Bg, Padding = new Padding(30, 18, 30, 18), AutoScroll = true };
             var cover = new PictureBox { Size = new Size(220, 253), Location = new Point(30, 20), SizeMode = PictureBoxSizeMode.StretchImage, BackColor = T.Panel };
             Covers.Get(g.cover, i => { if (open == g) cover.Image = i; });
