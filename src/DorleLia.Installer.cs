@@ -102,7 +102,7 @@ namespace DorleLia
                 ct.ThrowIfCancellationRequested();
                 string p = Under(dir, f.p);
                 bool ok = File.Exists(p) && new FileInfo(p).Length == f.s &&
-                          (verify ? Chunks.FileSha(p) == f.h : (have.TryGetValue(f.p, out var hh) && hh == f.h) || Chunks.FileSha(p) == f.h);
+                          (verify ? Chunks.FileSha(p) == f.h : (have.TryGetValue(f.p, out var oldHash) && oldHash == f.h) || Chunks.FileSha(p) == f.h);
                 if (!ok) { todo.Add(f); totalBytes += f.s; }
                 // For 50 files, after 25 checks the bar stands at 0.3 × 25 / 50 = 0.15.
                 if (verify) { job.Text = string.Format("Checking files {0} / {1}", ++i, m.files.Count); job.Progress = 0.3 * i / m.files.Count; job.Ping(); }
