@@ -20,7 +20,7 @@ namespace DorleLia
         public bool Done, Failed;
         public CancellationTokenSource Cancel = new CancellationTokenSource();
         public event Action Changed;                 // raised on worker threads
-        public void Ping() { if (Changed != null) Changed(); }
+        public void Ping() { Changed?.Invoke(); }
     }
 
     public static class Installer
@@ -115,7 +115,7 @@ namespace DorleLia
             {
                 // Four files at a time, each written to a temporary file and checked before it
                 // replaces the old one.
-                var errors = new System.Collections.Concurrent.ConcurrentQueue<Exception>();
+                var errors = new ConcurrentQueue<Exception>();
                 var opt = new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct };
                 Parallel.ForEach(todo, opt, delegate(ManifestFile f)
                 {

@@ -38,7 +38,7 @@ namespace DorleLia
                 }
                 catch (Exception e) { last = e; Thread.Sleep(800 * (tries + 1)); }
             }
-            throw new IOException("Couldn't download from dorlelia.com - check your internet. (" + (last != null ? last.Message : null) + ")");
+            throw new IOException("Couldn't download from dorlelia.com - check your internet. (" + last?.Message + ")");
         }
 
         /// <summary>
