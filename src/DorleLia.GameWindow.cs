@@ -74,9 +74,6 @@ namespace DorleLia
                     // a real one would. F11 does the same through Full().
                     c.ContainsFullScreenElementChanged += delegate { Full(c.ContainsFullScreenElement); };
 
-                    // The window keeps its own title.
-                    c.DocumentTitleChanged += delegate { };
-
                     // Hand the signed-in account's token to pages on dorlelia.com through
                     // localStorage, or clear it there when nobody is signed in.
                     string acct = Account.Token == null ? "null" : Json.Ser.Serialize(Account.Token);
