@@ -19,7 +19,8 @@ namespace DorleLia.Tests
                 Account.Load();
                 Assert.Equal("ada", Account.Name);
                 Assert.True(Account.Check());
-                Assert.Contains(site.Lines(), l => l == "GET /api/me");
+                // The site's log reaches the test through a pipe, so it may come a moment after the answer.
+                site.WaitFor("GET /api/me");
 
                 Account.LogOut();
                 Assert.Null(Account.Name);
