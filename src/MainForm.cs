@@ -388,15 +388,18 @@ namespace DorleLia
                 {
                     BeginInvoke(new Action(() =>
                     {
-                        status.Text = job.Done ? "" : g.title + ": " + job.Text;
+                        // Read once: the job can end while this runs, and a half-seen end would start
+                        // the quiet update again before the version below is set.
+                        bool done = job.Done;
+                        status.Text = done ? "" : g.title + ": " + job.Text;
                         // The catalog read at start can name another version than the one just
                         // fetched; without this the quiet update would fetch it again forever.
-                        if (job.Done && !job.Failed) g.version = Installer.LocalVersion(g.id);
+                        if (done && !job.Failed) g.version = Installer.LocalVersion(g.id);
                         Refresh(g);
                         // Only g's own page shows how its job ended; none may be open yet.
-                        if (open == g && job.Done && job.Failed) gStatus.Text = job.Text;
-                        else if (open == g && job.Done) gStatus.Text = job.Text;
-                        if (job.Done)
+                        if (open == g && done && job.Failed) gStatus.Text = job.Text;
+                        else if (open == g && done) gStatus.Text = job.Text;
+                        if (done)
                         {
                             // A stopped or failed job neither plays nor starts again by itself.
                             if (playAfter == g) { playAfter = null; if (!job.Failed) Play(g); }
