@@ -397,8 +397,7 @@ namespace DorleLia
                         if (done && !job.Failed) g.version = Installer.LocalVersion(g.id);
                         Refresh(g);
                         // Only g's own page shows how its job ended; none may be open yet.
-                        if (open == g && done && job.Failed) gStatus.Text = job.Text;
-                        else if (open == g && done) gStatus.Text = job.Text;
+                        if (open == g && done) gStatus.Text = job.Text;
                         if (done)
                         {
                             // A stopped or failed job neither plays nor starts again by itself.
